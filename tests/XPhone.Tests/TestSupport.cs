@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZdalneTelefony.Tests
+{
+    /// <summary>Shared helpers: a clean fleet, private members of the program's forms, and answering modal windows.</summary>
+    public static class TestSupport
+    {
+        /// <summary>Empties the fleet and the phones' folders, as on a first start.</summary>
+        public static void ResetFleet()
+        {
+            AppPaths.Ensure();
+            string fleet = Path.Combine(AppPaths.Data, "fleet.json");
+            if (File.Exists(fleet)) File.Delete(fleet);
+            foreach (string dir in Directory.GetDirectories(AppPaths.Phones)) Directory.Delete(dir, true);
+        }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            MethodInfo m = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            try { return m.Invoke(target is Type ? null : target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        public static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        /// <summary>Runs <paramref name="answer"/> on each modal window (dialog or message box) that opens while <paramref name="action"/> runs.</summary>
+        public static void Answering(Action<Form> answer, Action action)
+        {
+            var seen = new System.Collections.Generic.HashSet<Form>();
+            foreach (Form f in Application.OpenForms) seen.Add(f);
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (!seen.Contains(f) && f.Visible && f.Modal) { seen.Add(f); answer(f); break; }
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Stop(); timer.Dispose(); }
+        }
+
+        /// <summary>All the text a window shows (its labels, boxes and message text).</summary>
+        public static string TextOf(Control control)
+        {
+            string text = control.Text + "\n";
+            foreach (Control child in control.Controls) text += TextOf(child);
+            return text;
+        }
+
+        /// <summary>Pumps the window messages until the condition holds or the time runs out.</summary>
+        public static bool WaitFor(Func<bool> condition, int ms)
+        {
+            DateTime stop = DateTime.UtcNow.AddMilliseconds(ms);
+            while (DateTime.UtcNow < stop)
+            {
+                if (condition()) return true;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(50);
+            }
+            return condition();
+        }
+    }
+}
