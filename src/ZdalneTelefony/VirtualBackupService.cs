@@ -335,6 +335,7 @@ namespace ZdalneTelefony
         {
             if (string.IsNullOrEmpty(root)) return false;
             string prefix = root.Replace('/', '\\').TrimEnd('\\');
+            value = value.Replace('/', '\\');
             return value.Equals(prefix, StringComparison.OrdinalIgnoreCase) || value.StartsWith(prefix + "\\", StringComparison.OrdinalIgnoreCase);
         }
         private static bool TextConfig(string path)
