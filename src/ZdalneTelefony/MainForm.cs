@@ -831,7 +831,7 @@ namespace ZdalneTelefony
             if (p != null && p.Kind == "vps")
             {
                 string u = p.RemoteUrl ?? "";
-                if (!u.StartsWith("ws://", StringComparison.OrdinalIgnoreCase))
+                if (!u.StartsWith("ws://", StringComparison.OrdinalIgnoreCase) && !u.StartsWith("wss://", StringComparison.OrdinalIgnoreCase))
                 {
                     if (!String.IsNullOrEmpty(u)) Process.Start(u);
                     return;
