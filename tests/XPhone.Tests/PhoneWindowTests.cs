@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZdalneTelefony.Tests
+{
+    public class PhoneWindowTests
+    {
+        /// <summary>The screen the window holds (its VNC client's frame), as pixels.</summary>
+        private static int[] Pixels(PhoneWindow window)
+        {
+            VncClient client = TestSupport.Field<VncClient>(window, "vnc");
+            if (client == null) return new int[0];
+            lock (client)
+            {
+                Bitmap frame = client.Frame;
+                var pixels = new int[frame.Width * frame.Height];
+                BitmapData data = frame.LockBits(new Rectangle(0, 0, frame.Width, frame.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                frame.UnlockBits(data);
+                return pixels;
+            }
+        }
+
+        [Fact]
+        public void QemuPhoneScreenShowsTakesClickAndKeysAndShowsOverWebSocket()
+        {
+            TestSupport.ResetFleet();
+            // A boot sector that prints each key it reads (BIOS int 16h -> int 10h); before it SeaBIOS shows its own text.
+            byte[] disk = new byte[512];
+            new byte[] { 0x31, 0xDB, 0x31, 0xC0, 0xCD, 0x16, 0xB4, 0x0E, 0xCD, 0x10, 0xEB, 0xF6 }.CopyTo(disk, 0);
+            disk[510] = 0x55; disk[511] = 0xAA;
+            string path = Path.Combine(AppPaths.Data, "echo.img");
+            File.WriteAllBytes(path, disk);
+            var phone = new Phone { Id = Store.NewId(), Name = "QEMU", Kind = "image", RamMb = 512, VncDisplay = 44, SystemImageId = Store.ImportImage(path).Id };
+            Store.AddPhone(phone);
+            string detail;
+            Assert.True(PhoneService.Start(phone, out detail), detail);
+            Process websockify = null;
+            var window = new PhoneWindow(phone.Id);
+            try
+            {
+                window.Show();
+                Assert.True(TestSupport.WaitFor(() => Pixels(window).Distinct().Count() > 1, 60000), TestSupport.TextOf(window));
+
+                // The same QEMU screen through websockify (it records the frames the window sends).
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                string record = Path.Combine(AppPaths.Data, "websockify-record");
+                File.Delete(record + ".1");
+                websockify = Process.Start(new ProcessStartInfo("websockify", "--record " + record + " 127.0.0.1:" + port + " 127.0.0.1:" + PhoneService.VncPort(Store.GetPhone(phone.Id))) { UseShellExecute = false });
+                var vps = new Phone { Id = Store.NewId(), Name = "VPS", Kind = "vps", RemoteUrl = "ws://127.0.0.1:" + port + "/websockify" };
+                Store.AddPhone(vps);
+                var remote = new PhoneWindow(vps.Id);
+                try
+                {
+                    remote.Show();
+                    Assert.True(TestSupport.WaitFor(() => Pixels(remote).Length > 0 && Pixels(remote).SequenceEqual(Pixels(window)), 30000), TestSupport.TextOf(remote));
+                    // A click on the screen, then a key: the guest prints the key only if QEMU took the pointer event whole.
+                    int[] before = Pixels(window);
+                    var screen = TestSupport.Field<Control>(remote, "screen");
+                    TestSupport.Call(screen, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 300, 0));
+                    TestSupport.Call(screen, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 300, 300, 0));
+                    TestSupport.Call(screen, "OnKeyPress", new KeyPressEventArgs('X'));
+                    Assert.True(TestSupport.WaitFor(() => Pixels(window).Where((p, i) => p != before[i]).Count() > 20, 20000));
+                }
+                finally { remote.Close(); }
+                Assert.True(TestSupport.WaitFor(() => File.Exists(record + ".1") && File.ReadAllText(record + ".1").Contains("EOF"), 10000));
+                Assert.Contains("}\\x05\\x01", File.ReadAllText(record + ".1")); // PointerEvent, left button down
+            }
+            finally
+            {
+                window.Close();
+                PhoneService.Stop(phone.Id);
+                if (websockify != null) { websockify.Kill(); websockify.WaitForExit(); }
+            }
+        }
+
+        [Fact]
+        public void VncServerAskingForPasswordGetsClearMessage()
+        {
+            TestSupport.ResetFleet();
+            TcpListener listener = null;
+            int display = 69;
+            while (listener == null)
+                try { display++; listener = new TcpListener(IPAddress.Loopback, 5900 + display); listener.Start(); }
+                catch (SocketException) { listener = null; }
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        stream.Write(System.Text.Encoding.ASCII.GetBytes("RFB 003.008\n"), 0, 12);
+                        stream.Read(new byte[12], 0, 12);
+                        stream.Write(new byte[] { 1, 2 }, 0, 2); // one security type: VNC authentication
+                        stream.Read(new byte[1], 0, 1);
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true };
+            server.Start();
+            var phone = new Phone { Id = Store.NewId(), Name = "Hasło", Kind = "image", VncDisplay = display };
+            Store.AddPhone(phone);
+            var window = new PhoneWindow(phone.Id);
+            try
+            {
+                window.Show();
+                Assert.True(TestSupport.WaitFor(() => TestSupport.TextOf(window).Contains("Serwer VNC wymaga hasła."), 10000), TestSupport.TextOf(window));
+            }
+            finally { window.Close(); listener.Stop(); }
+        }
+    }
+}
