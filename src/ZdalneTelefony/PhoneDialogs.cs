@@ -197,7 +197,7 @@ namespace ZdalneTelefony
             BackColor = Theme.Bg; ForeColor = Theme.Text; Font = Theme.Ui(10); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; Icon = Theme.MakeIcon(); ShowInTaskbar = false;
             Label title = new Label { Text = "Wgraj system", Font = Theme.Ui(20, true) }; title.SetBounds(24, 18, 592, 38); Controls.Add(title);
             Label intro = new Label { Text = "Wybierz obraz x86 z biblioteki (ISO, IMG, QCOW2). Plik obrazu zostaje na miejscu, telefon tylko go wskazuje.", ForeColor = Theme.Muted }; intro.SetBounds(24, 60, 592, 44); Controls.Add(intro);
-            list.SetBounds(24, 112, 592, 220); list.BackColor = Theme.Card; list.ForeColor = Theme.Text; list.BorderStyle = BorderStyle.None; list.IntegralHeight = false; list.ItemHeight = 24;
+            list.SetBounds(24, 112, 592, 220); list.BackColor = Theme.Card; list.ForeColor = Theme.Text; list.BorderStyle = BorderStyle.None; list.IntegralHeight = false;
             foreach (SystemImage i in Store.Load().Images) { list.Items.Add(i.Name + "  ·  " + i.Kind.ToUpperInvariant() + "  ·  " + Theme.FormatSize(i.SizeBytes)); imageIds.Add(i.Id); }
             list.DoubleClick += Choose;
             Controls.Add(list);
