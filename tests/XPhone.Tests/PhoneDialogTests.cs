@@ -11,23 +11,6 @@ namespace ZdalneTelefony.Tests
     public class PhoneDialogTests
     {
         /// <summary>Presses the button with this text somewhere in the window.</summary>
-        private static bool Click(Control root, string text)
-        {
-            foreach (Control c in root.Controls)
-            {
-                if (c is Button && c.Text == text) { ((Button)c).PerformClick(); return true; }
-                if (Click(c, text)) return true;
-            }
-            return false;
-        }
-
-        /// <summary>What a window says, with a message box's text (Mono's MessageBoxForm paints it, it is in no control).</summary>
-        private static string Said(Form f)
-        {
-            var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            return (text != null ? text.GetValue(f) + "\n" : "") + TestSupport.TextOf(f);
-        }
-
         /// <summary>A small raw disk (.img) and a small CD image (.iso) in the library.</summary>
         private static SystemImage[] Images()
         {
@@ -50,8 +33,8 @@ namespace ZdalneTelefony.Tests
                 string message = null;
                 TestSupport.Answering(f =>
                 {
-                    if (f is CreatePhoneDialog) { TestSupport.Field<TextBox>(f, "name").Text = "Android testowy"; Click(f, "Stwórz telefon"); }
-                    else { message = Said(f); f.Close(); }
+                    if (f is CreatePhoneDialog) { TestSupport.Field<TextBox>(f, "name").Text = "Android testowy"; TestSupport.Click(f, "Stwórz telefon"); }
+                    else { message = TestSupport.TextOf(f); f.Close(); }
                 }, () =>
                 {
                     TestSupport.Call(form, "CreateAndroidPhone");
@@ -77,15 +60,15 @@ namespace ZdalneTelefony.Tests
                 string question = null;
                 TestSupport.Answering(f =>
                 {
-                    if (f is CreatePhoneDialog) Click(f, "USB / własny ISO");
-                    else if (f is PhoneWizard) Click(f, "Utwórz bez podłączania");
+                    if (f is CreatePhoneDialog) TestSupport.Click(f, "USB / własny ISO");
+                    else if (f is PhoneWizard) TestSupport.Click(f, "Utwórz bez podłączania");
                     else if (f is PhoneDialog)
                     {
                         TestSupport.Field<TextBox>(f, "name").Text = "Wirtualny";
                         TestSupport.Field<ComboBox>(f, "image").SelectedIndex = 1;
-                        Click(f, "Zapisz");
+                        TestSupport.Click(f, "Zapisz");
                     }
-                    else { question = Said(f); f.DialogResult = DialogResult.No; }
+                    else { question = TestSupport.TextOf(f); f.DialogResult = DialogResult.No; }
                 }, () => TestSupport.Call(form, "CreateAndroidPhone"));
                 Assert.Contains("Uruchomić go teraz?", question);
                 Phone phone = Assert.Single(Store.Load().Phones);
@@ -107,7 +90,7 @@ namespace ZdalneTelefony.Tests
                 foreach (Phone phone in Store.Load().Phones)
                 {
                     var messages = new List<string>();
-                    TestSupport.Answering(f => { messages.Add(Said(f)); f.Close(); }, () =>
+                    TestSupport.Answering(f => { messages.Add(TestSupport.TextOf(f)); f.Close(); }, () =>
                     {
                         TestSupport.Call(form, "StartPhone", phone.Id);
                         Assert.True(TestSupport.WaitFor(() => status.Text.Contains("Ekran:") || messages.Count > 0, 120000), string.Join("\n", messages));
@@ -146,10 +129,10 @@ namespace ZdalneTelefony.Tests
                 TestSupport.Answering(f =>
                 {
                     ListBox list = TestSupport.Field<ListBox>(f, "list");
-                    Click(f, "Wgraj system");
+                    TestSupport.Click(f, "Wgraj system");
                     refused = TestSupport.TextOf(f);
                     list.SelectedIndex = 1;
-                    Click(f, "Wgraj system");
+                    TestSupport.Click(f, "Wgraj system");
                 }, () => TestSupport.Call(form, "FlashPhone", qemu.Id));
                 Assert.Contains("Wybierz obraz systemu z listy.", refused);
                 Assert.Equal(image.Id, Store.GetPhone(qemu.Id).SystemImageId);
@@ -161,7 +144,7 @@ namespace ZdalneTelefony.Tests
                     TestSupport.Field<ComboBox>(f, "model").SelectedIndex = 10;
                     TestSupport.Field<ComboBox>(f, "ram").SelectedItem = "4096 MB";
                     TestSupport.Field<CheckBox>(f, "bootFromDisk").Checked = true;
-                    Click(f, "Zapisz");
+                    TestSupport.Click(f, "Zapisz");
                 }, () => TestSupport.Call(form, "EditPhone", qemu.Id));
                 Phone edited = Store.GetPhone(qemu.Id);
                 Assert.Equal(new object[] { "Po zmianie", "Xiaomi", "13", 4096, true, image.Id }, new object[] { edited.Name, edited.Brand, edited.Profile, edited.RamMb, edited.BootFromDisk, edited.SystemImageId });
@@ -170,12 +153,12 @@ namespace ZdalneTelefony.Tests
                 {
                     TestSupport.Field<TextBox>(f, "host").Text = "127.0.0.1";
                     TestSupport.Field<TextBox>(f, "port").Text = "5601";
-                    Click(f, "Zapisz");
+                    TestSupport.Click(f, "Zapisz");
                 }, () => TestSupport.Call(form, "EditPhone", adb.Id));
                 Assert.Equal("127.0.0.1:5601", Adb.Endpoint(Store.GetPhone(adb.Id)));
 
                 var messages = new List<string>();
-                TestSupport.Answering(f => { messages.Add(Said(f)); f.Close(); }, () =>
+                TestSupport.Answering(f => { messages.Add(TestSupport.TextOf(f)); f.Close(); }, () =>
                 {
                     TestSupport.Call(form, "FlashPhone", adb.Id);
                     TestSupport.Call(form, "FlashPhone", vps.Id);
@@ -191,7 +174,7 @@ namespace ZdalneTelefony.Tests
                 dialog.Show();
                 TestSupport.Field<TextBox>(dialog, "name").Text = "  ";
                 string message = null;
-                TestSupport.Answering(f => { message = Said(f); f.Close(); }, () => Click(dialog, "Zapisz"));
+                TestSupport.Answering(f => { message = TestSupport.TextOf(f); f.Close(); }, () => TestSupport.Click(dialog, "Zapisz"));
                 Assert.Contains("Podaj nazwę telefonu.", message);
                 Assert.Null(dialog.Result);
             }

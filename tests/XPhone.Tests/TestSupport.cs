@@ -49,12 +49,24 @@ namespace ZdalneTelefony.Tests
             finally { timer.Stop(); timer.Dispose(); }
         }
 
-        /// <summary>All the text a window shows (its labels, boxes and message text).</summary>
+        /// <summary>All the text a window shows (its labels, boxes and message text; Mono paints a message box's text, in no control).</summary>
         public static string TextOf(Control control)
         {
-            string text = control.Text + "\n";
+            FieldInfo message = control.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            string text = (message != null ? message.GetValue(control) + "\n" : "") + control.Text + "\n";
             foreach (Control child in control.Controls) text += TextOf(child);
             return text;
+        }
+
+        /// <summary>Clicks the first button with this text inside the window.</summary>
+        public static bool Click(Control root, string text)
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is Button && c.Text == text) { ((Button)c).PerformClick(); return true; }
+                if (Click(c, text)) return true;
+            }
+            return false;
         }
 
         /// <summary>Pumps the window messages until the condition holds or the time runs out.</summary>
