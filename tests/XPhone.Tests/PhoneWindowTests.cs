@@ -23,6 +23,7 @@ namespace ZdalneTelefony.Tests
             lock (client)
             {
                 Bitmap frame = client.Frame;
+                if (frame == null) return new int[0];
                 var pixels = new int[frame.Width * frame.Height];
                 BitmapData data = frame.LockBits(new Rectangle(0, 0, frame.Width, frame.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
