@@ -123,5 +123,71 @@ namespace ZdalneTelefony.Tests
             }
             finally { window.Close(); listener.Stop(); }
         }
+
+        [Fact]
+        public void AdbPhoneWindowPreviewsInstallsWakesAndTypesPin()
+        {
+            TestSupport.ResetFleet();
+            string state = Path.Combine(AppPaths.Root, "stub-state", "adb");
+            var phone = new Phone { Id = Store.NewId(), Name = "Galaxy", Kind = "adb", Serial = "R58W31ABCDE" };
+            Store.AddPhone(phone);
+            var window = new PhoneWindow(phone.Id);
+            try
+            {
+                window.Show();
+                TestSupport.Call(window, "OpenPreview");
+                string scrcpyLog = Path.Combine(state, "scrcpy.log");
+                Assert.True(TestSupport.WaitFor(() => File.Exists(scrcpyLog) && File.ReadAllLines(scrcpyLog).Last().Contains("\"serial\": \"R58W31ABCDE\""), 15000));
+
+                string apk = Path.Combine(AppPaths.Data, "pinpad.apk");
+                File.Delete(apk);
+                using (var zip = System.IO.Compression.ZipFile.Open(apk, System.IO.Compression.ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(zip.CreateEntry("AndroidManifest.xml").Open()))
+                    writer.Write("<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\" package=\"org.example.pinpad\"><uses-sdk android:minSdkVersion=\"24\"/></manifest>");
+                TestSupport.Call(window, "InstallApk", apk);
+                Assert.Contains("Zainstalowano pinpad.apk: Success", TestSupport.TextOf(window));
+                File.WriteAllText(Path.Combine(AppPaths.Data, "broken.apk"), "not a zip");
+                TestSupport.Call(window, "InstallApk", Path.Combine(AppPaths.Data, "broken.apk"));
+                Assert.Contains("Instalacja nie powiodła się: adb: failed to install", TestSupport.TextOf(window));
+
+                string home = Directory.GetDirectories(Path.Combine(state, "phones")).First(d => File.ReadAllText(Path.Combine(d, "props.json")).Contains("SM-A546B"));
+                Assert.Contains("org.example.pinpad", File.ReadAllText(Path.Combine(home, "packages.json")));
+                string input = Path.Combine(home, "input.log");
+                Func<string> events = () => File.Exists(input) ? File.ReadAllText(input) : "";
+                int seen = events().Length;
+                TestSupport.Call(window, "Wake");
+                Assert.Contains("\"event\": \"keyevent\", \"args\": [\"224\"]", events().Substring(seen));
+
+                var pin = TestSupport.Field<TextBox>(window, "pinBox");
+                seen = events().Length;
+                foreach (string wrong in new[] { "12a4", "123" })
+                {
+                    pin.Text = wrong;
+                    TestSupport.Call(window, "SubmitPin");
+                    Assert.Contains("PIN musi zawierać od 4 do 16 cyfr.", TestSupport.TextOf(window));
+                }
+                Assert.Equal(seen, events().Length);
+                pin.Text = "482913";
+                TestSupport.Call(window, "SubmitPin");
+                Assert.Contains("Wpisano PIN", TestSupport.TextOf(window));
+                Assert.Equal("", pin.Text);
+                string typed = events().Substring(seen);
+                Assert.Contains("\"event\": \"text\", \"args\": [\"482913\"]", typed);
+                Assert.Contains("\"event\": \"keyevent\", \"args\": [\"66\"]", typed);
+            }
+            finally { window.Close(); }
+
+            // A phone that has not accepted debugging: the program's own message.
+            var locked = new Phone { Id = Store.NewId(), Name = "Nowy", Kind = "adb", Serial = "9A1B2C3D" };
+            Store.AddPhone(locked);
+            var other = new PhoneWindow(locked.Id);
+            try
+            {
+                other.Show();
+                TestSupport.Call(other, "Wake");
+                Assert.Contains("Telefon nie jest gotowy w ADB.", TestSupport.TextOf(other));
+            }
+            finally { other.Close(); }
+        }
     }
 }
