@@ -23,9 +23,8 @@ namespace ZdalneTelefony.Tests
         public void SidebarSwitchesSectionsOpensDialogsAndShowsToolStatus()
         {
             TestSupport.ResetFleet();
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 TestSupport.Call(form, "ShowSection", "systems");
                 Assert.True(TestSupport.Field<Panel>(form, "systemsPanel").Visible);
                 Assert.Equal("Systemy", TestSupport.Field<Label>(form, "title").Text);
@@ -54,9 +53,8 @@ namespace ZdalneTelefony.Tests
             foreach (string name in new[] { "a.iso", "b.img", "c.qcow2", "inner.img" }) File.WriteAllBytes(Path.Combine(dir, name), new byte[2048]);
             string zip = Path.Combine(dir, "d.zip");
             using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create)) archive.CreateEntryFromFile(Path.Combine(dir, "inner.img"), "system/inner.img");
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 SystemImage iso = Store.ImportImage(Path.Combine(dir, "a.iso"));
                 Store.ImportImage(Path.Combine(dir, "b.img"));
                 Store.ImportImage(Path.Combine(dir, "c.qcow2"));
@@ -96,9 +94,8 @@ namespace ZdalneTelefony.Tests
             string folder = Path.Combine(AppPaths.Phones, phone.Id);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "disk.qcow2"), "x");
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 Assert.Equal("Testowy", Store.Load().Phones[0].Name);
                 TestSupport.Answering(f => f.DialogResult = DialogResult.Yes, () => TestSupport.Call(form, "DeletePhone", phone.Id));
             }
@@ -109,9 +106,8 @@ namespace ZdalneTelefony.Tests
         [Fact]
         public void SettingsLogButtonActsOnTheLogInTheDataFolder()
         {
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 TestSupport.Call(form, "ShowSection", "settings");
                 if (File.Exists(Log.PathFile)) File.Delete(Log.PathFile);
                 Button log = null;

@@ -27,9 +27,8 @@ namespace ZdalneTelefony.Tests
         public void CreatePhoneAddsAManagedAndroidAndBeginsItsStart()
         {
             TestSupport.ResetFleet();
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 string message = null;
                 TestSupport.Answering(f =>
                 {
@@ -54,9 +53,8 @@ namespace ZdalneTelefony.Tests
         {
             TestSupport.ResetFleet();
             SystemImage image = Images()[0];
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 string question = null;
                 TestSupport.Answering(f =>
                 {
@@ -82,9 +80,8 @@ namespace ZdalneTelefony.Tests
             TestSupport.ResetFleet();
             foreach (SystemImage image in Images())
                 Store.AddPhone(new Phone { Id = Store.NewId(), Name = image.Kind, Kind = "image", SystemImageId = image.Id });
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 Label status = TestSupport.Field<Label>(form, "statusLabel");
                 FlowLayoutPanel cards = TestSupport.Field<FlowLayoutPanel>(form, "cards");
                 foreach (Phone phone in Store.Load().Phones)
@@ -122,9 +119,8 @@ namespace ZdalneTelefony.Tests
             Phone adb = new Phone { Id = Store.NewId(), Name = "Na żywo", Kind = "adb", Serial = "R58N" };
             Phone vps = new Phone { Id = Store.NewId(), Name = "Zdalny", Kind = "vps", RemoteUrl = "http://127.0.0.1:6080/" };
             foreach (Phone p in new[] { qemu, adb, vps }) Store.AddPhone(p);
-            using (MainForm form = new MainForm())
+            using (MainForm form = TestSupport.MainWindow())
             {
-                form.Show();
                 string refused = null;
                 TestSupport.Answering(f =>
                 {

@@ -20,6 +20,15 @@ namespace ZdalneTelefony.Tests
             foreach (string dir in Directory.GetDirectories(AppPaths.Phones)) Directory.Delete(dir, true);
         }
 
+        /// <summary>The main window, shown; its 2-second tick stops when it is disposed, so it cannot run into later tests.</summary>
+        public static MainForm MainWindow()
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            form.Disposed += delegate { Field<Timer>(form, "timer").Stop(); };
+            return form;
+        }
+
         public static object Call(object target, string method, params object[] args)
         {
             Type type = target as Type ?? target.GetType();
