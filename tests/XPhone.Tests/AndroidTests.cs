@@ -14,9 +14,7 @@ namespace ZdalneTelefony.Tests
             TestSupport.ResetFleet();
             string devices = Path.Combine(AppPaths.Root, "stub-state", "adb");
             if (Directory.Exists(devices)) Directory.Delete(devices, true);
-            MainForm form = new MainForm();
-            form.Show();
-            return form;
+            return TestSupport.MainWindow();
         }
 
         private static PhoneCard Card(MainForm form, string id)
