@@ -194,6 +194,7 @@ namespace ZdalneTelefony.Tests
                 Assert.Equal("vps", phone.Kind);
                 TestSupport.Call(form, "StartPhone", phone.Id);
                 Assert.Equal("wss://vps.example/websockify", Clipboard.GetText());
+                form.Close(); // stops its 2 s timer (Dispose alone does not)
             }
         }
 
