@@ -4,7 +4,8 @@
 # stand-in on the server's PATH. It also writes the client config the ssh.exe/scp.exe names use (stubs/bin), which
 # knows the server's host key, so the program's BatchMode connection needs no prompt.
 # Usage: sshd.sh start DIR  (does nothing if DIR's server runs)   sshd.sh stop DIR
-# DIR gets: port, client_ed25519 (the key for "Klucz SSH"), ssh_config, known_hosts, "katalog vps"/ (the VPS folder, with compose.yaml and create-phone.sh).
+# DIR gets: port, client_ed25519 (the key for "Klucz SSH"), ssh_config, known_hosts and "katalog vps"/ (the VPS
+# folder, with compose.yaml and create-phone.sh from stubs/vps/folder).
 set -e
 vps=$(cd "$(dirname "$0")" && pwd)
 dir=$(mkdir -p "$2" && cd "$2" && pwd)
