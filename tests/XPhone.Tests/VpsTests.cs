@@ -61,19 +61,6 @@ namespace ZdalneTelefony.Tests
             TestSupport.Field<TextBox>(dialog, "remoteDir").Text = conn.RemoteDir;
         }
 
-        private static Control Find(Control root, string text)
-        {
-            foreach (Control c in root.Controls) { if (c.Text == text) return c; var inner = Find(c, text); if (inner != null) return inner; }
-            return null;
-        }
-
-        /// <summary>A message box's text (Mono's MessageBoxForm paints it, it is in no control).</summary>
-        private static string Message(Form box)
-        {
-            var text = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            return text == null ? TestSupport.TextOf(box) : (string)text.GetValue(box);
-        }
-
         /// <summary>Clicks one of the dialog's buttons and returns what the output box got until the exit code.</summary>
         private static string Press(VpsManagerDialog dialog, string button, Action<Form> answer = null)
         {
@@ -105,7 +92,7 @@ namespace ZdalneTelefony.Tests
                 {
                     var boxes = f.Controls.OfType<TextBox>().ToList();
                     boxes[0].Text = "tel2"; boxes[1].Text = "6090";
-                    ((Button)Find(f, "Utwórz")).PerformClick();
+                    TestSupport.Click(f, "Utwórz");
                 });
                 Assert.Contains("ws://127.0.0.1:6090/websockify", created);
                 Assert.Contains("[exit code: 0]", created);
@@ -135,7 +122,7 @@ namespace ZdalneTelefony.Tests
                 Fill(dialog, server.Connection(Path.Combine(server.Dir, "host_ed25519")));
                 TestSupport.Field<TextBox>(dialog, "host").Text = "127.0.0.1;reboot";
                 string message = "";
-                TestSupport.Answering(f => { message = Message(f); f.Close(); }, () => TestSupport.Call(dialog, "SaveCurrent"));
+                TestSupport.Answering(f => { message = TestSupport.TextOf(f); f.Close(); }, () => TestSupport.Call(dialog, "SaveCurrent"));
                 Assert.Contains("Host zawiera niedozwolone znaki", message);
                 Assert.Empty(Store.GetVps());
 
@@ -168,7 +155,7 @@ namespace ZdalneTelefony.Tests
                 dialog.Show();
                 typeof(MigrationDialog).GetField("package", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .SetValue(dialog, new MigrationService().Verify(dir, CancellationToken.None, null));
-                TestSupport.Answering(f => { if (f.Text == "Wybierz VPS") ((Button)Find(f, "Wyślij")).PerformClick(); else f.DialogResult = DialogResult.Yes; },
+                TestSupport.Answering(f => { if (f.Text == "Wybierz VPS") TestSupport.Click(f, "Wyślij"); else f.DialogResult = DialogResult.Yes; },
                     () => TestSupport.Call(dialog, "SendToVps"));
                 TextBox log = TestSupport.Field<TextBox>(dialog, "log");
                 Assert.True(TestSupport.WaitFor(() => log.Text.Contains("SHA-256 zgodny") || log.Text.Contains("Błąd"), 60000), log.Text);
@@ -182,19 +169,17 @@ namespace ZdalneTelefony.Tests
         public void VpsPhoneIsSavedFromItsAddressAndStartCopiesTheLink()
         {
             TestSupport.ResetFleet();
-            using (var form = new MainForm())
+            using (var form = TestSupport.MainWindow())
             {
-                form.Show();
                 TestSupport.Answering(f =>
                 {
                     TestSupport.Field<TextBox>(f, "url").Text = "wss://vps.example/websockify";
-                    ((Button)Find(f, "Zapisz połączenie")).PerformClick();
+                    TestSupport.Click(f, "Zapisz połączenie");
                 }, () => TestSupport.Call(form, "AddVpsPhone"));
                 Phone phone = Store.Load().Phones.Single();
                 Assert.Equal("vps", phone.Kind);
                 TestSupport.Call(form, "StartPhone", phone.Id);
                 Assert.Equal("wss://vps.example/websockify", Clipboard.GetText());
-                form.Close(); // stops its 2 s timer (Dispose alone does not)
             }
         }
 
