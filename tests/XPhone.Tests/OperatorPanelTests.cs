@@ -37,24 +37,6 @@ namespace ZdalneTelefony.Tests
             return Store.GetPhone(phone.Id);
         }
 
-        private static void Click(Control root, string text)
-        {
-            Button button = Find(root, text);
-            if (button == null) throw new InvalidOperationException("Brak przycisku " + text);
-            button.PerformClick();
-        }
-
-        private static Button Find(Control root, string text)
-        {
-            foreach (Control c in root.Controls)
-            {
-                if (c is Button && c.Text == text) return (Button)c;
-                Button inner = Find(c, text);
-                if (inner != null) return inner;
-            }
-            return null;
-        }
-
         [Fact]
         public void PanelListsTheFleetOpensAPhoneAndStartsItsDialogs()
         {
@@ -64,10 +46,9 @@ namespace ZdalneTelefony.Tests
             Store.AddPhone(new Phone { Id = Store.NewId(), Name = "Galaxy", Kind = "adb", Serial = Usb });
             Store.AddPhone(new Phone { Id = Store.NewId(), Name = "Xiaomi", Kind = "adb", Serial = "9A1B2C3D" });
             var opened = new List<string>();
-            using (MainForm main = new MainForm())
+            using (MainForm main = TestSupport.MainWindow())
             using (OperatorPanelDialog panel = new OperatorPanelDialog(opened.Add))
             {
-                main.Show();
                 panel.Show(main);
                 DataGridView grid = TestSupport.Field<DataGridView>(panel, "grid");
                 var rows = new List<string>();
@@ -76,7 +57,7 @@ namespace ZdalneTelefony.Tests
                     "Xiaomi | Na żywo · USB | Nieautoryzowany (zatwierdź na telefonie)" }, rows);
 
                 grid.Rows[2].Selected = true;
-                Click(panel, "Otwórz");
+                TestSupport.Click(panel, "Otwórz");
                 Assert.Equal(new[] { (string)grid.Rows[2].Tag }, opened);
 
                 var dialogs = new List<string>();
@@ -86,7 +67,7 @@ namespace ZdalneTelefony.Tests
                     dialogs.Add(f.GetType().Name);
                     if (f is MigrationDialog) start = TestSupport.Field<Action<string>>(f, "startPhone");
                     f.Close();
-                }, () => { Click(panel, "Migracja telefonu"); Click(panel, "Kopia VM"); Click(panel, "Android bez kabla (TLS)"); });
+                }, () => { TestSupport.Click(panel, "Migracja telefonu"); TestSupport.Click(panel, "Kopia VM"); TestSupport.Click(panel, "Android bez kabla (TLS)"); });
                 Assert.Equal(new[] { "MigrationDialog", "VirtualBackupDialog", "WirelessDialog" }, dialogs);
                 Assert.Same(main, start.Target);
                 Assert.Equal("LaunchManagedPhone", start.Method.Name);
@@ -161,9 +142,8 @@ namespace ZdalneTelefony.Tests
             Phone qemu = new Phone { Id = Store.NewId(), Name = "Maszyna", Kind = "image", SystemImageId = image.Id };
             Store.AddPhone(qemu);
 
-            using (MainForm main = new MainForm())
+            using (MainForm main = TestSupport.MainWindow())
             {
-                main.Show();
                 foreach (Phone phone in new[] { android, qemu })
                 {
                     string zip = Path.Combine(dir, phone.Id + ".zip");
@@ -207,14 +187,14 @@ namespace ZdalneTelefony.Tests
                     WirelessDialog dialog = f as WirelessDialog;
                     if (dialog == null) return;
                     ComboBox services = TestSupport.Field<ComboBox>(dialog, "servicesBox");
-                    Click(dialog, "Odśwież mDNS");
+                    TestSupport.Click(dialog, "Odśwież mDNS");
                     TestSupport.WaitFor(() => services.Items.Count == 2, 10000);
                     foreach (object service in services.Items) services.SelectedItem = service;
                     host = TestSupport.Field<TextBox>(dialog, "hostBox").Text;
                     pairPort = TestSupport.Field<TextBox>(dialog, "pairPortBox").Text;
                     connectionPort = TestSupport.Field<TextBox>(dialog, "connectionPortBox").Text;
-                    Click(dialog, "Połącz (już sparowany)");
-                }, () => Click(panel, "Android bez kabla (TLS)"));
+                    TestSupport.Click(dialog, "Połącz (już sparowany)");
+                }, () => TestSupport.Click(panel, "Android bez kabla (TLS)"));
                 Assert.Equal(1, TestSupport.Field<DataGridView>(panel, "grid").Rows.Count);
             }
             Assert.Equal(new[] { "192.0.2.10", "37215", "41527" }, new[] { host, pairPort, connectionPort });
@@ -234,7 +214,7 @@ namespace ZdalneTelefony.Tests
                 dialog.Show();
                 TestSupport.Field<TextBox>(dialog, "hostBox").Text = "127.0.0.1";
                 TestSupport.Field<TextBox>(dialog, "connectionPortBox").Text = "5555";
-                Click(dialog, "Połącz (już sparowany)");
+                TestSupport.Click(dialog, "Połącz (już sparowany)");
                 Assert.Equal("Podaj adres IP telefonu w zaufanej sieci LAN, bez portu i bez adresu URL.", TestSupport.Field<Label>(dialog, "status").Text);
             }
             string message;
