@@ -618,7 +618,7 @@ namespace ZdalneTelefony
         public void LaunchManagedPhone(string id)
         {
             RefreshAll();
-            StartPhone(id);
+            if (!AndroidEngine.IsRunning(id) && !AndroidEngine.IsStarting(id)) StartPhone(id);
         }
 
         private void CreateAndroidPhone()
@@ -723,6 +723,7 @@ namespace ZdalneTelefony
                 "Usunąć telefon " + phone.Name + "? Jego dysk lokalny zostanie skasowany. Obraz w bibliotece zostaje.",
                 "Usuń telefon", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (result != DialogResult.Yes) return;
+            PhoneService.Stop(id);
             Store.DeletePhone(id);
             CloseWindow(id);
             RebuildCards();

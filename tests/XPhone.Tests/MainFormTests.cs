@@ -86,14 +86,14 @@ namespace ZdalneTelefony.Tests
         }
 
         [Fact]
-        public void FleetIsKeptAndADeletedPhoneLosesItsFolder()
+        public void FleetIsKeptAndADeletedRunningPhoneIsStoppedAndLosesItsFolder()
         {
             TestSupport.ResetFleet();
-            Phone phone = new Phone { Id = Store.NewId(), Name = "Testowy", Kind = "image" };
+            Phone phone = new Phone { Id = Store.NewId(), Name = "Testowy", Kind = "android", OSVariant = "android14-play" };
             Store.AddPhone(phone);
-            string folder = Path.Combine(AppPaths.Phones, phone.Id);
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "disk.qcow2"), "x");
+            string detail;
+            Assert.True(PhoneService.Start(phone, out detail), detail);
+            string folder = Path.Combine(AppPaths.Phones, phone.Id), serial = Store.GetPhone(phone.Id).Serial;
             using (MainForm form = TestSupport.MainWindow())
             {
                 Assert.Equal("Testowy", Store.Load().Phones[0].Name);
@@ -101,6 +101,7 @@ namespace ZdalneTelefony.Tests
             }
             Assert.Empty(Store.Load().Phones);
             Assert.False(Directory.Exists(folder));
+            Assert.DoesNotContain(Adb.Devices(), d => d.Serial == serial);
         }
 
         [Fact]

@@ -81,6 +81,8 @@ namespace ZdalneTelefony.Tests
             Fresh();
             var service = new MigrationService();
             Phone target = StartAndroid("Cel migracji");
+            using (MainForm main = TestSupport.MainWindow()) main.LaunchManagedPhone(target.Id); // "Uruchom cel" on a ready target
+            Assert.True(AndroidEngine.IsReady(target.Id));
             List<AdbDevice> found = service.DiscoverPhysical(None);
             Assert.Contains(found, d => d.Serial == Usb && d.Model == "SM-A546B");
             Assert.DoesNotContain(found, d => d.Serial.StartsWith("emulator-"));

@@ -53,6 +53,18 @@ namespace ZdalneTelefony.Tests
                 window.Show();
                 Assert.True(TestSupport.WaitFor(() => Pixels(window).Distinct().Count() > 1, 60000), TestSupport.TextOf(window));
 
+                // A stopped phone whose last display the running one holds now: its window waits, it does not show that screen.
+                var stopped = new Phone { Id = Store.NewId(), Name = "Zatrzymany", Kind = "image", VncDisplay = 44, SystemImageId = phone.SystemImageId };
+                Store.AddPhone(stopped);
+                var idle = new PhoneWindow(stopped.Id);
+                try
+                {
+                    idle.Show();
+                    Assert.True(TestSupport.WaitFor(() => TestSupport.TextOf(idle).Contains("Nie widzę ekranu telefonu (127.0.0.1:5944)"), 10000), TestSupport.TextOf(idle));
+                    Assert.Empty(Pixels(idle));
+                }
+                finally { idle.Close(); }
+
                 // The same QEMU screen through websockify (it records the frames the window sends).
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
@@ -97,31 +109,20 @@ namespace ZdalneTelefony.Tests
             while (listener == null)
                 try { display++; listener = new TcpListener(IPAddress.Loopback, 5900 + display); listener.Start(); }
                 catch (SocketException) { listener = null; }
-            var server = new Thread(() =>
-            {
-                try
-                {
-                    using (TcpClient client = listener.AcceptTcpClient())
-                    {
-                        NetworkStream stream = client.GetStream();
-                        stream.Write(System.Text.Encoding.ASCII.GetBytes("RFB 003.008\n"), 0, 12);
-                        stream.Read(new byte[12], 0, 12);
-                        stream.Write(new byte[] { 1, 2 }, 0, 2); // one security type: VNC authentication
-                        stream.Read(new byte[1], 0, 1);
-                    }
-                }
-                catch (SocketException) { }
-            }) { IsBackground = true };
-            server.Start();
+            listener.Stop();
             var phone = new Phone { Id = Store.NewId(), Name = "Hasło", Kind = "image", VncDisplay = display };
             Store.AddPhone(phone);
+            // A running QEMU of this phone whose VNC server asks for a password, recorded where PhoneService records its own.
+            Process qemu = Process.Start(new ProcessStartInfo(ToolLocator.FindQemu(), "-display none -S -vnc 127.0.0.1:" + display + ",password=on") { UseShellExecute = false });
+            Directory.CreateDirectory(Path.Combine(AppPaths.Phones, phone.Id));
+            File.WriteAllText(Path.Combine(AppPaths.Phones, phone.Id, "qemu.pid"), qemu.Id.ToString());
             var window = new PhoneWindow(phone.Id);
             try
             {
                 window.Show();
                 Assert.True(TestSupport.WaitFor(() => TestSupport.TextOf(window).Contains("Serwer VNC wymaga hasła."), 10000), TestSupport.TextOf(window));
             }
-            finally { window.Close(); listener.Stop(); }
+            finally { window.Close(); PhoneService.Stop(phone.Id); }
         }
 
         [Fact]

@@ -107,6 +107,13 @@ namespace ZdalneTelefony.Tests
                 TestSupport.Call(dialog, "SaveCurrent");
                 Assert.Equal("Serwer produkcyjny", Store.GetVps().Single().Name);
 
+                TestSupport.Call(dialog, "AddNew");
+                Fill(dialog, server.Connection());
+                TestSupport.Field<TextBox>(dialog, "name").Text = "Serwer zapasowy";
+                TestSupport.Call(dialog, "SaveCurrent");
+                Assert.Equal("Serwer zapasowy", TestSupport.Field<TextBox>(dialog, "name").Text);
+                TestSupport.Answering(f => f.DialogResult = DialogResult.Yes, () => TestSupport.Call(dialog, "RemoveSelected"));
+                Assert.Equal("Serwer produkcyjny", Store.GetVps().Single().Name);
                 TestSupport.Answering(f => f.DialogResult = DialogResult.Yes, () => TestSupport.Call(dialog, "RemoveSelected"));
                 Assert.Empty(Store.GetVps());
             }

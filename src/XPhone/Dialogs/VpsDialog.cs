@@ -140,7 +140,7 @@ public class VpsManagerDialog : Form
     {
         var keep = editingId;
         var current = Selected();
-        if (current is not null) keep = current.Id;
+        if (keep is null && current is not null) keep = current.Id;
         combo.Items.Clear();
         var list = Store.GetVps();
         int foundIndex = -1;
