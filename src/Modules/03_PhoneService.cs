@@ -71,7 +71,7 @@ namespace ZdalneTelefony
             string log = Path.Combine(AppPaths.Tools, "qemu-install.log");
             Process p = Process.Start(new ProcessStartInfo {
                 FileName = setup,
-                Arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /DIR=" + target + " /LOG=" + log,
+                Arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /DIR=" + Theme.Quote(target) + " /LOG=" + Theme.Quote(log),
                 UseShellExecute = false, CreateNoWindow = true
             });
             if (!p.WaitForExit(180000)) throw new InvalidOperationException("Instalator QEMU trwa zbyt dlugo.");

@@ -117,6 +117,7 @@ namespace ZdalneTelefony {
             liveTimer = new System.Windows.Forms.Timer();
             liveTimer.Interval = 700;
             liveTimer.Tick += delegate { RefreshLive(); };
+            FormClosed += delegate { StopLive(); };
             Load += delegate { Theme.UseDarkTitle(this); };
 
             if (!IphoneClient.Available) {
@@ -290,8 +291,9 @@ namespace ZdalneTelefony {
                 IphoneClient.Screenshot(dev.Udid, tmp);
                 // Wczytaj bajty, zeby nie trzymac pliku zablokowanym.
                 byte[] bytes = File.ReadAllBytes(tmp);
-                using (var ms = new MemoryStream(bytes)) {
-                    Image img = Image.FromStream(ms);
+                using (var ms = new MemoryStream(bytes))
+                using (Image frame = Image.FromStream(ms)) {
+                    Image img = new Bitmap(frame); // kopia: obraz z FromStream potrzebuje strumienia, ktory zaraz zostanie zamkniety
                     Image old = live.Image;
                     live.Image = img;
                     if (old != null) old.Dispose();

@@ -39,12 +39,13 @@ namespace ZdalneTelefony {
             using (Process p = new Process()) {
                 p.StartInfo = psi;
                 p.Start();
-                string stdout = p.StandardOutput.ReadToEnd();
-                string stderr = p.StandardError.ReadToEnd();
+                var stdoutRead = p.StandardOutput.ReadToEndAsync(); // oba strumienie naraz: pelny stderr nie zatrzyma narzedzia
+                var stderrRead = p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(timeoutMs)) {
                     try { p.Kill(); } catch { }
                     throw new InvalidOperationException("Przekroczono limit czasu dla " + Path.GetFileName(exe) + ".");
                 }
+                string stdout = stdoutRead.Result, stderr = stderrRead.Result;
                 if (p.ExitCode != 0 && !string.IsNullOrWhiteSpace(stderr)) throw new InvalidOperationException(stderr.Trim());
                 return stdout;
             }
@@ -130,6 +131,7 @@ namespace ZdalneTelefony {
                 p.StartInfo = psi;
                 p.Start();
                 DateTime stop = DateTime.Now.AddMilliseconds(durationMs);
+                Timer deadline = new Timer(delegate { try { p.Kill(); } catch { } }, null, durationMs, Timeout.Infinite); // ReadLine nie czeka dluzej niz durationMs
                 StringBuilder sb = new StringBuilder();
                 try {
                     while (DateTime.Now < stop) {
@@ -139,6 +141,7 @@ namespace ZdalneTelefony {
                     }
                 } catch { }
                 try { p.Kill(); } catch { }
+                deadline.Dispose();
                 return sb.ToString();
             }
         }

@@ -193,7 +193,7 @@ namespace ZdalneTelefony
         private static bool Qcow(string path, out bool backing, out long virtualSize, out bool snapshots)
         {
             backing = false; virtualSize = 0; snapshots = false;
-            byte[] h = new byte[72]; int r;
+            byte[] h = new byte[80]; int r;
             using (var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) r = s.Read(h, 0, h.Length);
             if (r < 4 || h[0] != 0x51 || h[1] != 0x46 || h[2] != 0x49 || h[3] != 0xfb) return false;
             if (r < 72 || (BigEndian(h, 4, 4) != 2 && BigEndian(h, 4, 4) != 3)) throw new IOException("Nieobsługiwany lub uszkodzony format QCOW: " + path);
@@ -202,7 +202,7 @@ namespace ZdalneTelefony
             snapshots = BigEndian(h, 60, 4) != 0;
             if (virtualSize > MaxFile) throw new IOException("Dysk wirtualny przekracza limit 128 GiB.");
             if (BigEndian(h, 32, 4) != 0) throw new IOException("Szyfrowany QCOW jest nieobsługiwany.");
-            if (BigEndian(h, 4, 4) == 3 && r >= 72 && (BigEndian(h, 64, 8) & ~3L) != 0)
+            if (BigEndian(h, 4, 4) == 3 && r >= 80 && (BigEndian(h, 72, 8) & ~3L) != 0)
                 throw new IOException("QCOW zawiera nieobsługiwane funkcje (np. zewnętrzny plik danych); przenośność nie jest zapewniona.");
             return true;
         }

@@ -70,6 +70,13 @@ namespace ZdalneTelefony.Tests
                 Assert.Contains("[INFO] Sparowany z tym komputerem", Info(dialog));
                 TestSupport.Call(dialog, "RefreshLive");
                 Assert.Equal(844, TestSupport.Field<PictureBox>(dialog, "live").Image.Height);
+
+                dialog.Show();
+                TestSupport.Call(dialog, "ToggleLive");
+                var liveTimer = TestSupport.Field<Timer>(dialog, "liveTimer");
+                Assert.True(liveTimer.Enabled);
+                dialog.Close(); // the title bar's close, not Zamknij
+                Assert.False(liveTimer.Enabled);
             }
         }
 
@@ -110,6 +117,19 @@ namespace ZdalneTelefony.Tests
                 }
                 finally { wda.Kill(); }
             }
+        }
+
+        [Fact]
+        public void ToolsKeepTheirTimeLimitAndAFullStderrDoesNotBlockThem()
+        {
+            var flood = System.Threading.Tasks.Task.Run(() => IphoneClient.Run("sh", "-c \"yes blad | head -n 100000 >&2; echo gotowe\"", 20000));
+            Assert.True(flood.Wait(30000));
+            Assert.Equal("gotowe\n", flood.Result);
+            var watch = Stopwatch.StartNew();
+            var late = Assert.Throws<System.InvalidOperationException>(() => IphoneClient.Run("sh", "-c \"exec sleep 30\"", 1000));
+            Assert.Equal("Przekroczono limit czasu dla sh.", late.Message);
+            Assert.Equal("", IphoneClient.Capture("sh", "-c \"exec sleep 30\"", 1000));
+            Assert.True(watch.ElapsedMilliseconds < 15000);
         }
 
         [Fact]

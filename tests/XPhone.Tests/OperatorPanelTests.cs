@@ -143,10 +143,15 @@ namespace ZdalneTelefony.Tests
             SystemImage image = Store.ImportImage(Path.Combine(dir, "maszyna.img"));
             Phone qemu = new Phone { Id = Store.NewId(), Name = "Maszyna", Kind = "image", SystemImageId = image.Id };
             Store.AddPhone(qemu);
+            // A version 3 QCOW2 disk with an internal snapshot (its header has a snapshot table but no incompatible features).
+            using (var tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c \"qemu-img create -f qcow2 migawki.qcow2 16M && qemu-img snapshot -c s1 migawki.qcow2\"") { WorkingDirectory = dir, UseShellExecute = false }))
+                Assert.True(tool.WaitForExit(30000) && tool.ExitCode == 0);
+            Phone snapshot = new Phone { Id = Store.NewId(), Name = "Z migawką", Kind = "image", SystemImageId = Store.ImportImage(Path.Combine(dir, "migawki.qcow2")).Id };
+            Store.AddPhone(snapshot);
 
             using (MainForm main = TestSupport.MainWindow())
             {
-                foreach (Phone phone in new[] { android, qemu })
+                foreach (Phone phone in new[] { android, qemu, snapshot })
                 {
                     string zip = Path.Combine(dir, phone.Id + ".zip");
                     VirtualBackupService.Backup(phone.Id, zip, true, null, None);
@@ -164,11 +169,11 @@ namespace ZdalneTelefony.Tests
                     {
                         SystemImage copy = Store.GetImage(restored.SystemImageId);
                         Assert.StartsWith(Path.Combine(AppPaths.Phones, restored.Id), copy.FilePath);
-                        Assert.Equal(ToolSetup.Sha256File(image.FilePath), ToolSetup.Sha256File(copy.FilePath));
+                        Assert.Equal(ToolSetup.Sha256File(Store.GetImage(phone.SystemImageId).FilePath), ToolSetup.Sha256File(copy.FilePath));
                     }
                 }
                 FlowLayoutPanel cards = TestSupport.Field<FlowLayoutPanel>(main, "cards");
-                Assert.True(TestSupport.WaitFor(() => cards.Controls.Count == 4, 10000));
+                Assert.True(TestSupport.WaitFor(() => cards.Controls.Count == 6, 10000));
             }
         }
 

@@ -354,7 +354,7 @@ public class VpsManagerDialog : Form
             try { r = SshClient.Run(conn, command); }
             catch (Exception ex) { r = new SshResult { Stderr = ex.Message, Code = -1 }; }
             if (IsDisposed) return;
-            BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
+            try { BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
             {
                 if (!string.IsNullOrEmpty(r.Stdout)) output.AppendText(r.Stdout);
                 if (!string.IsNullOrEmpty(r.Stderr)) output.AppendText(r.Stderr);
@@ -363,7 +363,7 @@ public class VpsManagerDialog : Form
                 output.SelectionStart = output.TextLength;
                 output.ScrollToCaret();
                 SetBusy(false);
-            }));
+            })); } catch (InvalidOperationException) { } // okno zamknieto w trakcie polecenia
         });
     }
 }
