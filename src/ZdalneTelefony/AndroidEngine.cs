@@ -269,7 +269,7 @@ namespace ZdalneTelefony
         {
             ReadySystem system = SystemCatalog.Find(variant);
             if (system == null) return false;
-            return File.Exists(Path.Combine(AndroidEngine.Sdk, "emulator", "emulator.exe")) &&
+            return File.Exists(AndroidEngine.Emulator) &&
                 File.Exists(Path.Combine(AndroidEngine.Sdk, "emulator", ".xphone-ready")) &&
                 File.Exists(Path.Combine(system.SystemPath, "system.img")) &&
                 File.Exists(Path.Combine(system.SystemPath, ".xphone-ready")) &&

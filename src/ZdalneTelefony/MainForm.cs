@@ -304,7 +304,7 @@ namespace ZdalneTelefony
             {
                 RunSetup("ADB", delegate
                 {
-                    string zip = Download("https://dl.google.com/android/repository/platform-tools-latest-windows.zip", "platform-tools.zip");
+                    string zip = Download(ToolSetup.PlatformToolsUrl, "platform-tools.zip");
                     ToolSetup.ExpandZip(zip, AppPaths.Tools);
                 });
             };
@@ -315,8 +315,8 @@ namespace ZdalneTelefony
                 RunSetup("podgląd", delegate
                 {
                     // Pinned build so the extracted path is deterministic and the archive is verified.
-                    string zip = Download("https://github.com/Genymobile/scrcpy/releases/download/v5.0.1/scrcpy-win64-v5.0.1.zip", "scrcpy.zip");
-                    ToolSetup.VerifySha256(zip, "b12a2c4ee8be317422451fc7dcf8ee20a71b5ea7ef9ad73ddd825a25316227a5");
+                    string zip = Download(ToolSetup.ScrcpyUrl, "scrcpy.zip");
+                    ToolSetup.VerifySha256(zip, ToolSetup.ScrcpySha256);
                     ToolSetup.ExpandZip(zip, Path.Combine(AppPaths.Tools, "scrcpy-tmp"));
                 });
             };

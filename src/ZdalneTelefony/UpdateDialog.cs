@@ -37,9 +37,9 @@ namespace ZdalneTelefony {
       hint.SetBounds(22, 64, 620, 38); Controls.Add(hint);
       source = new TextBox(); source.SetBounds(22, 106, 620, 28); Theme.StyleInput(source);
       string lastSource = Path.Combine(AppPaths.Data, "update-source.txt");
-      source.Text = File.Exists(lastSource) ? File.ReadAllText(lastSource).Trim() : "https://downloads.example/updates/manifest.json";
+      source.Text = File.Exists(lastSource) ? File.ReadAllText(lastSource).Trim() : UpdateSecurity.ManifestUrl;
       if (string.Equals(source.Text, Path.Combine(AppPaths.Root, "updates", "manifest.json"), StringComparison.OrdinalIgnoreCase))
-        source.Text = "https://downloads.example/updates/manifest.json";
+        source.Text = UpdateSecurity.ManifestUrl;
       Controls.Add(source);
       status = new Label { Text = "Bez skonfigurowanego źródła nie można sprawdzić nowych wydań. Dane telefonów i obrazy systemów są zachowywane przy aktualizacji.", ForeColor = Theme.Muted };
       status.SetBounds(22, 152, 620, 112); Controls.Add(status);
