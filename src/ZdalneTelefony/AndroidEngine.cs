@@ -324,7 +324,7 @@ namespace ZdalneTelefony
             string partPath = Path.Combine(Cache, name);
             // Portable offline package: moved into the download cache when present.
             string inputs = Path.GetFullPath(Path.Combine(AppPaths.Root, "..", "inputs", "android-sdk"));
-            string seed = Path.Combine(inputs, name == "android14-play.zip" ? "android14-play.zip" : name);
+            string seed = Path.Combine(inputs, name);
             if (!File.Exists(partPath) && File.Exists(seed)) File.Move(seed, partPath);
             if (File.Exists(partPath) && new FileInfo(partPath).Length > expected) File.Delete(partPath);
             if (!File.Exists(partPath) || new FileInfo(partPath).Length != expected)

@@ -100,7 +100,7 @@ namespace ZdalneTelefony
             Controls.Add(NameLabel);
             Controls.Add(MetaLabel);
             Controls.Add(state);
-            FlatButton open = Action("Otwórz", 16, 116, 144, true, delegate { Raise(OpenClicked); });
+            Action("Otwórz", 16, 116, 144, true, delegate { Raise(OpenClicked); });
             StartButton = Action("Start", 168, 116, 144, false, delegate { Raise(StartClicked); });
             Action("Wgraj system", 16, 156, 112, false, delegate { Raise(FlashClicked); });
             Action("Edytuj", 136, 156, 84, false, delegate { Raise(EditClicked); });

@@ -98,7 +98,7 @@ namespace ZdalneTelefony
                 try{action(token);}
                 catch(OperationCanceledException){ final=delegate{state.Text="Anulowano. Poprzednia kopia PC pozostaje; sprawdź raport operacji.";}; Append("Anulowano. Poprzednia kopia PC pozostaje; sprawdź raport operacji."); }
                 catch(Exception ex){ string text=ex.Message; final=delegate{state.Text="Błąd: "+text;}; Append("Błąd: "+text); }
-                finally { string done="Operacja zakończona. Sprawdź status kopii i raport (skopiowano / pominięto / błędy)."; var old=final; Post(delegate{ busy=false; cancellation.Dispose(); cancellation=null; foreach(Control c in lockControls) c.Enabled=true; cancel.Enabled=false; progress.Style=ProgressBarStyle.Blocks; state.Text=old==null?done:null; if(old!=null) old(); }); }
+                finally { string done="Operacja zakończona. Sprawdź status kopii i raport (skopiowano / pominięto / błędy)."; Post(delegate{ busy=false; cancellation.Dispose(); cancellation=null; foreach(Control c in lockControls) c.Enabled=true; cancel.Enabled=false; progress.Style=ProgressBarStyle.Blocks; state.Text=final==null?done:null; if(final!=null) final(); }); }
             }); t.IsBackground=true; t.Start();
         }
 
@@ -131,7 +131,7 @@ namespace ZdalneTelefony
         private void Capture()
         {
             string serial=Source().Serial; var chosenApps=new List<string>(); var chosenFolders=new List<string>();
-            foreach(object o in apps.CheckedItems){string x=(string)o; chosenApps.Add(x);} foreach(object o in folders.CheckedItems){string x=(string)o; chosenFolders.Add(x);}
+            foreach(object o in apps.CheckedItems) chosenApps.Add((string)o); foreach(object o in folders.CheckedItems) chosenFolders.Add((string)o);
             if(chosenApps.Count>0 && loadedAppsSerial!=serial) throw new InvalidOperationException("Ponownie wczytaj listę aplikacji wybranego źródła.");
             if(chosenApps.Count+chosenFolders.Count==0) throw new InvalidOperationException("Zaznacz przynajmniej jedną aplikację lub folder. Domyślnie nie kopiuję żadnych danych.");
             var ok=MessageBox.Show(this,MigrationService.ScopeWarning+"\n\nŹródło: "+serial+"\nAplikacje: "+chosenApps.Count+"\nFoldery: "+String.Join(", ",chosenFolders.ToArray())+"\nKopia: "+Path.Combine(AppPaths.Data,"migrations")+"\n\nUtworzyć tę częściową kopię? Źródło pozostanie niezmienione.","Potwierdź zakres kopii",MessageBoxButtons.YesNo,MessageBoxIcon.Warning); if(ok!=DialogResult.Yes) return;

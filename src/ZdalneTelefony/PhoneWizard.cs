@@ -26,8 +26,7 @@ namespace ZdalneTelefony {
         public PhoneWizard() { Build(false); }
 
         public static PhoneWizard ForConnect() {
-            PhoneWizard wizard = new PhoneWizard(true);
-            return wizard;
+            return new PhoneWizard(true);
         }
 
         PhoneWizard(bool connectOnly) { this.connectOnly = connectOnly; Build(connectOnly); }

@@ -102,7 +102,7 @@ namespace ZdalneTelefony
             }
         }
 
-        private void Ui(Action action) { if (IsDisposed || !IsHandleCreated) return; if (InvokeRequired) { try { BeginInvoke((Delegate)action); } catch (InvalidOperationException) { } } else action(); }
+        private void Ui(Action action) { if (IsDisposed || !IsHandleCreated) return; if (InvokeRequired) { try { BeginInvoke(action); } catch (InvalidOperationException) { } } else action(); }
         private void UpdateProgress(string text, int value) { Ui(delegate { status.Text = text; progress.Value = Math.Max(0, Math.Min(100, value)); }); }
 
         private void Run(Func<CancellationToken, VirtualBackupResult> operation)

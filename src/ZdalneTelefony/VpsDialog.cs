@@ -274,9 +274,7 @@ public class VpsManagerDialog : Form
     {
         var res = PromptCreatePhone();
         if (res is null) return;
-        var name = res.Name;
-        var port = res.Port;
-        RunCommand(Cmd("bash create-phone.sh " + name + " " + port), "Utwórz telefon");
+        RunCommand(Cmd("bash create-phone.sh " + res.Name + " " + res.Port), "Utwórz telefon");
     }
 
     private sealed class PhoneCreateResult
