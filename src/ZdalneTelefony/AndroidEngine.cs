@@ -48,10 +48,10 @@ namespace ZdalneTelefony
         {
             try
             {
-                string pid = PidFile(id);
-                int process;
-                if (!File.Exists(pid) || !int.TryParse(File.ReadAllText(pid).Trim(), out process)) return false;
-                Process p = Process.GetProcessById(process);
+                string pidFile = PidFile(id);
+                int pid;
+                if (!File.Exists(pidFile) || !int.TryParse(File.ReadAllText(pidFile).Trim(), out pid)) return false;
+                Process p = Process.GetProcessById(pid);
                 return !p.HasExited && (p.ProcessName.IndexOf("emulator", StringComparison.OrdinalIgnoreCase) >= 0 || p.ProcessName.IndexOf("qemu", StringComparison.OrdinalIgnoreCase) >= 0);
             }
             catch { return false; }
@@ -212,18 +212,18 @@ namespace ZdalneTelefony
         {
             lock (gate) starting.Remove(id);
             // Preferred: polite emulator shutdown over its own adb listener.
-            Phone profile = Store.GetPhone(id);
-            if (profile != null && profile.Kind == "android" && profile.Serial.StartsWith("emulator-"))
+            Phone phone = Store.GetPhone(id);
+            if (phone != null && phone.Kind == "android" && phone.Serial.StartsWith("emulator-"))
             {
-                try { string err; Adb.RunText("-s " + Theme.Quote(profile.Serial) + " emu kill", 15000, out err); } catch { }
+                try { string err; Adb.RunText("-s " + Theme.Quote(phone.Serial) + " emu kill", 15000, out err); } catch { }
             }
             // Fallback: kill the emulator process recorded in the phone's pid file.
             try
             {
-                int process;
-                if (File.Exists(PidFile(id)) && int.TryParse(File.ReadAllText(PidFile(id)).Trim(), out process))
+                int pid;
+                if (File.Exists(PidFile(id)) && int.TryParse(File.ReadAllText(PidFile(id)).Trim(), out pid))
                 {
-                    Process p = Process.GetProcessById(process);
+                    Process p = Process.GetProcessById(pid);
                     if (p.ProcessName.IndexOf("emulator", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         p.ProcessName.IndexOf("qemu", StringComparison.OrdinalIgnoreCase) >= 0)
                         KillOwnedTree(p);

@@ -28,14 +28,14 @@ namespace ZdalneTelefony {
             StartPosition = FormStartPosition.CenterParent; ShowInTaskbar = false;
             Icon = Theme.MakeIcon();
 
-            var t = new Label { Text = "Obsługa iPhone", Font = Theme.Ui(19, true), Bounds = new Rectangle(24, 18, 510, 36) };
-            Controls.Add(t);
-            var s = new Label {
+            var title = new Label { Text = "Obsługa iPhone", Font = Theme.Ui(19, true), Bounds = new Rectangle(24, 18, 510, 36) };
+            Controls.Add(title);
+            var subtitle = new Label {
                 Text = "Bez Maca: wykrywanie, dane, zrzuty, instalacja IPA, backup, logi i " +
                        "podgląd ekranu (także ekranu blokady). Pełne sterowanie wymaga WDA (Mac).",
                 ForeColor = Theme.Muted, Bounds = new Rectangle(24, 60, 510, 44)
             };
-            Controls.Add(s);
+            Controls.Add(subtitle);
 
             var detectBtn = new FlatButton { Text = "Wykryj urządzenia", Bounds = new Rectangle(24, 112, 170, 38) };
             detectBtn.Click += delegate { Detect(); };

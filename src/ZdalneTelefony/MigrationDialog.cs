@@ -46,23 +46,23 @@ namespace ZdalneTelefony
             var tabs = new TabControl{Dock=DockStyle.Fill}; root.Controls.Add(tabs,0,2);
             var capturePage=Page("1. Źródło i zakres"); var transferPage=Page("2. Kopia PC / ZIP / cel"); tabs.TabPages.Add(capturePage); tabs.TabPages.Add(transferPage);
 
-            var c=Grid(capturePage,5); c.RowStyles.Add(new RowStyle(SizeType.Absolute,30)); c.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); c.RowStyles.Add(new RowStyle(SizeType.Absolute,26)); c.RowStyles.Add(new RowStyle(SizeType.Percent,100)); c.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
-            source=Combo(); c.Controls.Add(source,0,0); source.SelectedIndexChanged += delegate { apps.Items.Clear(); loadedAppsSerial=null; };
-            var d1=Flow(); c.Controls.Add(d1,0,1); AddButton(d1,"Odkryj / odśwież ADB",delegate{Discover();}); AddButton(d1,"Wczytaj aplikacje (-3)",delegate{LoadApps();}); AddButton(d1,"Otwórz źródło",delegate{OpenSource();});
-            c.Controls.Add(new Label{Text="Zaznacz ID aplikacji i foldery (domyślnie NIC). Ładowanie listy nie wykonuje kopii.",Dock=DockStyle.Fill,ForeColor=Theme.Muted},0,2);
-            var split=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1}; split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,64)); split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,36)); c.Controls.Add(split,0,3);
+            var captureGrid=Grid(capturePage,5); captureGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,30)); captureGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); captureGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,26)); captureGrid.RowStyles.Add(new RowStyle(SizeType.Percent,100)); captureGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
+            source=Combo(); captureGrid.Controls.Add(source,0,0); source.SelectedIndexChanged += delegate { apps.Items.Clear(); loadedAppsSerial=null; };
+            var sourceActions=Flow(); captureGrid.Controls.Add(sourceActions,0,1); AddButton(sourceActions,"Odkryj / odśwież ADB",delegate{Discover();}); AddButton(sourceActions,"Wczytaj aplikacje (-3)",delegate{LoadApps();}); AddButton(sourceActions,"Otwórz źródło",delegate{OpenSource();});
+            captureGrid.Controls.Add(new Label{Text="Zaznacz ID aplikacji i foldery (domyślnie NIC). Ładowanie listy nie wykonuje kopii.",Dock=DockStyle.Fill,ForeColor=Theme.Muted},0,2);
+            var split=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1}; split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,64)); split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,36)); captureGrid.Controls.Add(split,0,3);
             apps=Checked(); folders=Checked(); foreach(string r in MigrationService.SharedRoots) folders.Items.Add(r,false); split.Controls.Add(apps,0,0); split.Controls.Add(folders,1,0);
-            var d2=Flow(); c.Controls.Add(d2,0,4); AddButton(d2,"Utwórz kopię na PC",delegate{Capture();});
+            var captureActions=Flow(); captureGrid.Controls.Add(captureActions,0,4); AddButton(captureActions,"Utwórz kopię na PC",delegate{Capture();});
 
-            var t=Grid(transferPage,6);
-            t.RowStyles.Add(new RowStyle(SizeType.Absolute,32)); t.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); t.RowStyles.Add(new RowStyle(SizeType.Absolute,32)); t.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); t.RowStyles.Add(new RowStyle(SizeType.Percent,100)); t.RowStyles.Add(new RowStyle(SizeType.Absolute,44));
-            copyPath=new TextBox{ReadOnly=true,Dock=DockStyle.Fill,Text="Brak kopii. Najpierw utwórz kopię albo wczytaj ZIP/folder."}; Theme.StyleInput(copyPath); t.Controls.Add(copyPath,0,0);
-            var d3=Flow(); t.Controls.Add(d3,0,1); AddButton(d3,"Wczytaj ZIP",delegate{LoadZip();}); AddButton(d3,"Wczytaj folder kopii",delegate{LoadFolder();}); AddButton(d3,"Eksportuj ZIP",delegate{ExportZip();}); AddButton(d3,"Wyślij na VPS",delegate{SendToVps();});
-            target=Combo(); t.Controls.Add(target,0,2);
-            var d4=Flow(); t.Controls.Add(d4,0,3); AddButton(d4,"Odśwież cele",delegate{ReloadTargets(null);}); AddButton(d4,"Nowy niezależny Android",delegate{CreateTarget();}); AddButton(d4,"Uruchom cel",delegate{StartTarget();}); AddButton(d4,"Otwórz cel",delegate{OpenTarget();});
+            var transferGrid=Grid(transferPage,6);
+            transferGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,32)); transferGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); transferGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,32)); transferGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,40)); transferGrid.RowStyles.Add(new RowStyle(SizeType.Percent,100)); transferGrid.RowStyles.Add(new RowStyle(SizeType.Absolute,44));
+            copyPath=new TextBox{ReadOnly=true,Dock=DockStyle.Fill,Text="Brak kopii. Najpierw utwórz kopię albo wczytaj ZIP/folder."}; Theme.StyleInput(copyPath); transferGrid.Controls.Add(copyPath,0,0);
+            var copyActions=Flow(); transferGrid.Controls.Add(copyActions,0,1); AddButton(copyActions,"Wczytaj ZIP",delegate{LoadZip();}); AddButton(copyActions,"Wczytaj folder kopii",delegate{LoadFolder();}); AddButton(copyActions,"Eksportuj ZIP",delegate{ExportZip();}); AddButton(copyActions,"Wyślij na VPS",delegate{SendToVps();});
+            target=Combo(); transferGrid.Controls.Add(target,0,2);
+            var targetActions=Flow(); transferGrid.Controls.Add(targetActions,0,3); AddButton(targetActions,"Odśwież cele",delegate{ReloadTargets(null);}); AddButton(targetActions,"Nowy niezależny Android",delegate{CreateTarget();}); AddButton(targetActions,"Uruchom cel",delegate{StartTarget();}); AddButton(targetActions,"Otwórz cel",delegate{OpenTarget();});
             var help=new Label{Dock=DockStyle.Fill,ForeColor=Theme.Muted,Text="Import jest możliwy tylko do gotowego lokalnego AVD XPhone zgodnego z zapisanym serialem emulator-*. Telefon USB/ADB, obraz QEMU i link VPS nigdy nie są celem.\n\nAPK są instalowane jako zestaw baza + splity, bez wymuszania downgrade. Niektóre aplikacje wymagają ponownego pobrania ze sklepu lub zalogowania; dane prywatne i klucze nie przechodzą.\n\nEksport ZIP pozostaje na PC. Przycisk Wyślij na VPS przenosi ZIP przez SSH na serwer (sam plik — nie instaluje aplikacji w kontenerze ani nie wdraża VPS). Można też przenieść go ręcznie na kompatybilny Windows VPS z tą samą aplikacją lub własne kompatybilne środowisko. SHA256 sprawdza spójność, nie pochodzenie — wczytuj tylko zaufane kopie."};
-            t.Controls.Add(help,0,4);
-            var d5=Flow(); t.Controls.Add(d5,0,5); AddButton(d5,"Importuj do wybranego Androida",delegate{Import();});
+            transferGrid.Controls.Add(help,0,4);
+            var importActions=Flow(); transferGrid.Controls.Add(importActions,0,5); AddButton(importActions,"Importuj do wybranego Androida",delegate{Import();});
 
             state=new Label{Dock=DockStyle.Fill,Text="Gotowe. Żadne polecenie nie zostało wykonane na telefonie."}; root.Controls.Add(state,0,3);
             progress=new ProgressBar{Dock=DockStyle.Fill,Style=ProgressBarStyle.Blocks}; root.Controls.Add(progress,0,4);

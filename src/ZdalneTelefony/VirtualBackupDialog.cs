@@ -79,14 +79,14 @@ namespace ZdalneTelefony
 
         private void BackupClick(object sender, EventArgs e)
         {
-            PhoneChoice choic = phones.SelectedItem as PhoneChoice; if (choic == null) return;
-            if (VirtualBackupService.IsBusy(choic.Phone.Id) || AndroidEngine.IsRunning(choic.Phone.Id) || AndroidEngine.IsStarting(choic.Phone.Id) || PhoneService.IsAlive(choic.Phone.Id)) { MessageBox.Show(this, "Telefon działa, uruchamia się lub jest zajęty. Zatrzymaj go we flocie i spróbuj ponownie.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            PhoneChoice choice = phones.SelectedItem as PhoneChoice; if (choice == null) return;
+            if (VirtualBackupService.IsBusy(choice.Phone.Id) || AndroidEngine.IsRunning(choice.Phone.Id) || AndroidEngine.IsStarting(choice.Phone.Id) || PhoneService.IsAlive(choice.Phone.Id)) { MessageBox.Show(this, "Telefon działa, uruchamia się lub jest zajęty. Zatrzymaj go we flocie i spróbuj ponownie.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             if (MessageBox.Show(this, "Kopia ZIP NIE będzie szyfrowana. Może zawierać wrażliwe dane i zalogowane konta. Oryginał zostanie zachowany. Czy kontynuować?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             using (SaveFileDialog dialog = new SaveFileDialog()) {
                 dialog.Title = "Zapisz kopię pod NOWĄ nazwą (bez zastępowania istniejących ZIP)"; dialog.Filter = "Kopia VM ZIP (*.zip)|*.zip"; dialog.DefaultExt = "zip"; dialog.AddExtension = true; dialog.OverwritePrompt = true;
-                dialog.FileName = "telefon-" + choic.Phone.Id + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip";
+                dialog.FileName = "telefon-" + choice.Phone.Id + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip";
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                string id = choic.Phone.Id, path = dialog.FileName; bool include = system.Checked;
+                string id = choice.Phone.Id, path = dialog.FileName; bool include = system.Checked;
                 Run(delegate(CancellationToken token) { return VirtualBackupService.Backup(id, path, include, UpdateProgress, token); });
             }
         }

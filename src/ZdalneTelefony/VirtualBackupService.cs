@@ -99,9 +99,9 @@ namespace ZdalneTelefony
             string work = Path.Combine(AppPaths.Root, ".work");
             NoReparseAncestors(work);
             Directory.CreateDirectory(work);
-            string t = Path.Combine(work, "virtual-backup-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(t);
-            return t;
+            string dir = Path.Combine(work, "virtual-backup-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
         }
         private static void Cleanup(string path)
         {
@@ -577,9 +577,9 @@ namespace ZdalneTelefony
         private static void RebaseAndroid(string vm, string finalDir, VirtualBackupMetadata meta, Phone restored)
         {
             string source = Target(vm, "avd/" + meta.AvdName + ".avd");
-            string sourceName = "xphone_" + restored.Id;
+            string newAvdName = "xphone_" + restored.Id;
             if (!Directory.Exists(source) || !File.Exists(Path.Combine(source, "config.ini"))) throw new IOException("ZIP nie zawiera własnego AVD z konfiguracją.");
-            string dest = Target(vm, "avd/" + sourceName + ".avd");
+            string dest = Target(vm, "avd/" + newAvdName + ".avd");
             Directory.Move(source, dest);
             string oldPointer = Target(vm, "avd/" + meta.AvdName + ".ini");
             if (File.Exists(oldPointer)) File.Delete(oldPointer);
@@ -589,21 +589,21 @@ namespace ZdalneTelefony
                 if (!TextConfig(file)) continue;
                 if (new FileInfo(file).Length > 4 * 1024 * 1024) throw new IOException("Zbyt duży plik konfiguracji AVD.");
                 string text = File.ReadAllText(file);
-                string encoded1 = (meta.SourcePhoneDir ?? "").Replace('\\', '/');
-                string encoded2 = (meta.SourceSystemDir ?? "").Replace('\\', '/');
+                string encodedPhoneDir = (meta.SourcePhoneDir ?? "").Replace('\\', '/');
+                string encodedSystemDir = (meta.SourceSystemDir ?? "").Replace('\\', '/');
                 string encodedReady = ready.SystemPath.Replace('\\', '/');
                 string encodedSdk = AndroidEngine.Sdk.Replace('\\', '/');
                 text = ReplaceInsensitive(text, meta.SourcePhoneDir, finalDir);
-                text = ReplaceInsensitive(text, encoded1, finalDir.Replace('\\', '/'));
+                text = ReplaceInsensitive(text, encodedPhoneDir, finalDir.Replace('\\', '/'));
                 text = ReplaceInsensitive(text, meta.SourceSystemDir, ready.SystemPath);
-                text = ReplaceInsensitive(text, encoded2, encodedReady);
+                text = ReplaceInsensitive(text, encodedSystemDir, encodedReady);
                 text = ReplaceInsensitive(text, meta.SourceSdk, AndroidEngine.Sdk);
                 text = ReplaceInsensitive(text, (meta.SourceSdk ?? "").Replace('\\', '/'), encodedSdk);
-                text = ReplaceInsensitive(text, meta.AvdName, sourceName);
+                text = ReplaceInsensitive(text, meta.AvdName, newAvdName);
                 if (Path.GetFileName(file).Equals("config.ini", StringComparison.OrdinalIgnoreCase) && file.Equals(Path.Combine(dest, "config.ini"), StringComparison.OrdinalIgnoreCase))
                 {
                     var lines = new List<string>(text.Replace("\r", "").Split('\n'));
-                    SetIni(lines, "AvdId", sourceName);
+                    SetIni(lines, "AvdId", newAvdName);
                     SetIni(lines, "avd.ini.displayname", restored.Name.Replace("\r", " ").Replace("\n", " "));
                     SetIni(lines, "image.sysdir.1", "system-images/android-" + ready.Api + "/" + ready.Tag + "/x86_64/");
                     text = string.Join("\n", lines.ToArray());

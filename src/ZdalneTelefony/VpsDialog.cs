@@ -21,12 +21,12 @@ public class VpsDialog : Form
         BackColor = Theme.Bg; ForeColor = Theme.Text; Font = Theme.Ui(10); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; Icon = Theme.MakeIcon(); ShowInTaskbar = false;
         var title = new Label { Text = "Telefon na VPS", Font = Theme.Ui(20, true) }; title.SetBounds(24, 18, 600, 38); Controls.Add(title);
         var intro = new Label { Text = "System Android działa na VPS, a słaby telefon jest ekranem i kontrolerem przez przeglądarkę. Serwer musi mieć dostępne KVM. To nie emulacja najnowszego procesora Samsunga ani iOS.", ForeColor = Theme.Muted }; intro.SetBounds(24, 62, 600, 62); Controls.Add(intro);
-        var l1 = new Label { Text = "Nazwa połączenia", ForeColor = Theme.Muted }; l1.SetBounds(24, 132, 600, 24); Controls.Add(l1);
+        var nameLabel = new Label { Text = "Nazwa połączenia", ForeColor = Theme.Muted }; nameLabel.SetBounds(24, 132, 600, 24); Controls.Add(nameLabel);
         name.Text = "Mój telefon na VPS"; name.SetBounds(24, 154, 600, 28); Theme.StyleInput(name); Controls.Add(name);
         model.DropDownStyle = ComboBoxStyle.DropDownList; model.SetBounds(24, 198, 600, 28); Theme.StyleInput(model);
         foreach (var profile in ProfilePreset.All()) model.Items.Add(profile);
         model.SelectedIndex = model.Items.Count > 0 ? Math.Min(ProfilePreset.DefaultIndex(), model.Items.Count - 1) : -1; Controls.Add(model);
-        var l2 = new Label { Text = "Adres zdalnego ekranu: ws:// lub wss:// (podgląd w aplikacji) albo https:// (przeglądarka)", ForeColor = Theme.Muted }; l2.SetBounds(24, 240, 600, 24); Controls.Add(l2);
+        var urlLabel = new Label { Text = "Adres zdalnego ekranu: ws:// lub wss:// (podgląd w aplikacji) albo https:// (przeglądarka)", ForeColor = Theme.Muted }; urlLabel.SetBounds(24, 240, 600, 24); Controls.Add(urlLabel);
         url.Text = "http://127.0.0.1:6080/vnc.html?autoconnect=1&resize=scale"; url.SetBounds(24, 264, 600, 28); Theme.StyleInput(url); Controls.Add(url);
         info.ForeColor = Theme.Warn; info.SetBounds(24, 308, 600, 48); info.Text = "Zapisanie połączenia nie wdraża serwera. Użyj przygotowanej konfiguracji VPS; nie wystawiaj ADB ani VNC bezpośrednio do internetu."; Controls.Add(info);
         var instr = new FlatButton { Text = "Instrukcja VPS" }; instr.SetBounds(24, 366, 170, 36); instr.Click += (_, _) => Process.Start("notepad.exe", Theme.Quote(Path.Combine(AppPaths.Root, "vps", "README.md"))); Controls.Add(instr);
@@ -301,19 +301,19 @@ public class VpsManagerDialog : Form
         var okBtn = new FlatButton { Text = "Utwórz", Primary = true }; okBtn.SetBounds(252, 188, 104, 36);
         okBtn.Click += (_, _) =>
         {
-            var nv = nameBox.Text.Trim();
-            if (nv.Length == 0) { err.Text = "Podaj nazwę."; return; }
-            if (nv.IndexOf(' ') >= 0 || nv.IndexOf('\t') >= 0) { err.Text = "Nazwa nie może zawierać spacji."; return; }
-            foreach (var ch in nv)
+            var nameValue = nameBox.Text.Trim();
+            if (nameValue.Length == 0) { err.Text = "Podaj nazwę."; return; }
+            if (nameValue.IndexOf(' ') >= 0 || nameValue.IndexOf('\t') >= 0) { err.Text = "Nazwa nie może zawierać spacji."; return; }
+            foreach (var ch in nameValue)
             {
                 if (!char.IsLetterOrDigit(ch) && ch != '-' && ch != '_' && ch != '.') { err.Text = "Nazwa może zawierać tylko litery, cyfry oraz znaki - _ ."; return; }
             }
-            int pv;
-            if (!int.TryParse(portBox.Text.Trim(), out pv)) { err.Text = "Podaj port jako liczbę."; return; }
-            if (pv < 6080 || pv > 6199) { err.Text = "Port musi być z zakresu 6080–6199."; return; }
+            int portValue;
+            if (!int.TryParse(portBox.Text.Trim(), out portValue)) { err.Text = "Podaj port jako liczbę."; return; }
+            if (portValue < 6080 || portValue > 6199) { err.Text = "Port musi być z zakresu 6080–6199."; return; }
             var result = new PhoneCreateResult();
-            result.Name = nv;
-            result.Port = pv;
+            result.Name = nameValue;
+            result.Port = portValue;
             dlg.Tag = result;
             dlg.DialogResult = DialogResult.OK;
             dlg.Close();
