@@ -51,7 +51,7 @@ namespace ZdalneTelefony
                 string pidFile = PidFile(id);
                 int pid;
                 if (!File.Exists(pidFile) || !int.TryParse(File.ReadAllText(pidFile).Trim(), out pid)) return false;
-                Process p = Process.GetProcessById(pid);
+                using (Process p = Process.GetProcessById(pid))
                 return !p.HasExited && (p.ProcessName.IndexOf("emulator", StringComparison.OrdinalIgnoreCase) >= 0 || p.ProcessName.IndexOf("qemu", StringComparison.OrdinalIgnoreCase) >= 0);
             }
             catch { return false; }
@@ -244,7 +244,7 @@ namespace ZdalneTelefony
             }
             catch { }
         }
-        private static void Append(string path, string text) { try { File.AppendAllText(path, text + Environment.NewLine); } catch { } }
+        private static void Append(string path, string text) { lock (gate) try { File.AppendAllText(path, text + Environment.NewLine); } catch { } }
         private static int ChoosePort()
         {
             // Keep adb console port even and use 5554/5556/… — each

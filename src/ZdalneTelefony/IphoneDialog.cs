@@ -81,6 +81,7 @@ namespace ZdalneTelefony {
             AddLabel("Sterowanie przez Maca (WDA) — adres i PIN", 24, 314);
             wdaUrl = new TextBox { Text = "http://192.168.1.50:8100", Bounds = new Rectangle(24, 336, 330, 28) };
             Theme.StyleInput(wdaUrl); Controls.Add(wdaUrl);
+            wdaUrl.TextChanged += delegate { wdaSessionId = null; }; // sesja WDA należy do serwera pod tym adresem
             pinBox = new TextBox { PasswordChar = '●', MaxLength = 6, Bounds = new Rectangle(364, 336, 170, 28) };
             Theme.StyleInput(pinBox); Controls.Add(pinBox);
 
@@ -153,7 +154,7 @@ namespace ZdalneTelefony {
             try {
                 IphoneClient.WdaWake(wdaUrl.Text.Trim(), WdaSession());
                 info.ForeColor = Theme.Muted; info.Text = "Wybudzono ekran.";
-            } catch (Exception e) { info.Text = e.Message; info.ForeColor = Theme.Warn; }
+            } catch (Exception e) { wdaSessionId = null; info.Text = e.Message; info.ForeColor = Theme.Warn; }
         }
 
         void DoUnlock() {
@@ -173,7 +174,7 @@ namespace ZdalneTelefony {
                 IphoneClient.WdaUnlock(wdaUrl.Text.Trim(), WdaSession(), pin, w, h);
                 pinBox.Text = "";
                 info.Text = "Wpisano PIN — telefon powinien się odblokować.";
-            } catch (Exception e) { info.Text = e.Message; info.ForeColor = Theme.Warn; }
+            } catch (Exception e) { wdaSessionId = null; info.Text = e.Message; info.ForeColor = Theme.Warn; }
         }
 
         void Detect() {

@@ -464,7 +464,7 @@ namespace ZdalneTelefony
 
         private void RebuildCards()
         {
-            cards.Controls.Clear();
+            while (cards.Controls.Count > 0) cards.Controls[0].Dispose();
             FleetData data = Store.Load();
             foreach (var p in data.Phones)
             {

@@ -203,7 +203,7 @@ namespace ZdalneTelefony
             FlatButton send=new FlatButton();send.Text="Wyślij";send.Primary=true;send.SetBounds(292,140,144,36);send.Click+=delegate{result=cb.SelectedItem as VpsConnection;f.DialogResult=result!=null?DialogResult.OK:DialogResult.Cancel;f.Close();};
             f.Controls.Add(l);f.Controls.Add(cb);f.Controls.Add(cancel);f.Controls.Add(send);
             f.Load+=delegate{Theme.UseDarkTitle(f);};
-            f.ShowDialog(this);
+            using(f) using(f.Icon) f.ShowDialog(this);
             return result;
         }
         private void SendToVps()

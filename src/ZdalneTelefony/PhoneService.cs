@@ -24,9 +24,11 @@ namespace ZdalneTelefony
             if (pid <= 0) return false;
             try
             {
-                Process process = Process.GetProcessById(pid);
-                if (process.HasExited) return false;
-                return process.ProcessName.IndexOf("qemu", StringComparison.OrdinalIgnoreCase) >= 0;
+                using (Process process = Process.GetProcessById(pid))
+                {
+                    if (process.HasExited) return false;
+                    return process.ProcessName.IndexOf("qemu", StringComparison.OrdinalIgnoreCase) >= 0;
+                }
             }
             catch { return false; }
         }
@@ -227,8 +229,11 @@ namespace ZdalneTelefony
             psi.Arguments = "create -f qcow2 " + Theme.Quote(disk) + " " + gb + "G";
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
             psi.WorkingDirectory = Path.GetDirectoryName(img);
-            Process p = Process.Start(psi);
-            p.WaitForExit(30000);
+            using (Process p = Process.Start(psi))
+            {
+                if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } throw new InvalidOperationException("qemu-img nie utworzył dysku ISO w 30 s."); }
+                if (p.ExitCode != 0) throw new InvalidOperationException("qemu-img nie utworzył trwałego dysku ISO (kod " + p.ExitCode + ").");
+            }
             Log.Write("Utworzono dysk " + disk);
         }
 
@@ -253,7 +258,7 @@ namespace ZdalneTelefony
 
         private static void Append(string path, string line)
         {
-            try { File.AppendAllText(path, line + Environment.NewLine); } catch { }
+            lock (gate) try { File.AppendAllText(path, line + Environment.NewLine); } catch { }
         }
 
         private static bool WaitAlive(Process process, int ms)

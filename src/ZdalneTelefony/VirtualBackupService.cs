@@ -175,9 +175,10 @@ namespace ZdalneTelefony
             NoReparseAncestors(full);
             return full;
         }
-        private static void Capacity(string path, long bytes)
+        private static void Capacity(string path, long bytes, int copies = 1)
         {
             if (bytes < 0 || bytes > MaxTotal) throw new IOException("Kopia przekracza limit 512 GiB.");
+            bytes *= copies;
             string drive = Path.GetPathRoot(Path.GetFullPath(path));
             var info = new DriveInfo(drive);
             if (!info.IsReady || info.AvailableFreeSpace < bytes + 256L * 1024 * 1024)
@@ -418,7 +419,7 @@ namespace ZdalneTelefony
                 Capacity(AppPaths.Root, estimated);
                 Capacity(Path.GetDirectoryName(zipPath), estimated);
                 if (Path.GetPathRoot(AppPaths.Root).Equals(Path.GetPathRoot(zipPath), StringComparison.OrdinalIgnoreCase))
-                    Capacity(AppPaths.Root, checked(estimated * 2)); // staging + ZIP na tym samym dysku
+                    Capacity(AppPaths.Root, estimated, 2); // staging + ZIP na tym samym dysku
                 work = Work();
 
                 Say(progress, "Kopiuję trwałe dyski i konfigurację…", 5);
@@ -647,7 +648,7 @@ namespace ZdalneTelefony
                     if (!entries.ContainsKey("manifest.json") || !entries.ContainsKey("metadata.json")) throw new IOException("Brak manifestu/metadanych kopii VM.");
                     manifest = Json().Deserialize<VirtualBackupManifest>(ReadLimited(entries["manifest.json"], 16 * 1024 * 1024));
                     ValidateManifest(manifest, entries);
-                    Capacity(work, checked(total * 2));
+                    Capacity(work, total, 2);
                     int i = 0;
                     foreach (VirtualBackupFile f in manifest.Files)
                     {

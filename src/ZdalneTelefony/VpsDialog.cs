@@ -324,7 +324,7 @@ public class VpsManagerDialog : Form
         dlg.Controls.Add(err); dlg.Controls.Add(cancel); dlg.Controls.Add(okBtn);
         dlg.Load += (_, _) => Theme.UseDarkTitle(dlg);
 
-        return dlg.ShowDialog(this) == DialogResult.OK ? (dlg.Tag as PhoneCreateResult) : null;
+        using (dlg) using (dlg.Icon) return dlg.ShowDialog(this) == DialogResult.OK ? (dlg.Tag as PhoneCreateResult) : null;
     }
 
     private void SetBusy(bool value)

@@ -114,6 +114,24 @@ namespace ZdalneTelefony.Tests
                     TestSupport.Call(dialog, "DoUnlock");
                     Assert.Equal("Wpisano PIN — telefon powinien się odblokować.", Info(dialog));
                     Assert.False((bool)Screen()["locked"]);
+
+                    // Another WDA address, then that server started again: the old session is not sent to them.
+                    listener = new TcpListener(IPAddress.Loopback, 0);
+                    listener.Start();
+                    int otherPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                    listener.Stop();
+                    string other = "http://127.0.0.1:" + otherPort;
+                    for (int run = 0; run < 2; run++)
+                        using (Process next = Process.Start(new ProcessStartInfo("python3", Theme.Quote(Path.Combine(stubs, "stubs", "iphone", "wda.py")) +
+                            " --port " + otherPort + " --state " + Theme.Quote(State)) { UseShellExecute = false }))
+                        {
+                            Assert.True(TestSupport.WaitFor(() => { try { IphoneClient.WdaStatus(other); return true; } catch (WebException) { return false; } }, 10000));
+                            TestSupport.Field<TextBox>(dialog, "wdaUrl").Text = other;
+                            if (run == 1) { TestSupport.Call(dialog, "DoWake"); Assert.Contains("(404)", Info(dialog)); }
+                            TestSupport.Call(dialog, "DoWake");
+                            Assert.Equal("Wybudzono ekran.", Info(dialog));
+                            next.Kill(); next.WaitForExit();
+                        }
                 }
                 finally { wda.Kill(); }
             }

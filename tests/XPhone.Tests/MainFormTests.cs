@@ -97,7 +97,9 @@ namespace ZdalneTelefony.Tests
             using (MainForm form = TestSupport.MainWindow())
             {
                 Assert.Equal("Testowy", Store.Load().Phones[0].Name);
+                Control card = TestSupport.Field<FlowLayoutPanel>(form, "cards").Controls[0];
                 TestSupport.Answering(f => f.DialogResult = DialogResult.Yes, () => TestSupport.Call(form, "DeletePhone", phone.Id));
+                Assert.True(card.IsDisposed);
             }
             Assert.Empty(Store.Load().Phones);
             Assert.False(Directory.Exists(folder));

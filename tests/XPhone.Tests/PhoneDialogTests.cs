@@ -84,6 +84,28 @@ namespace ZdalneTelefony.Tests
             {
                 Label status = TestSupport.Field<Label>(form, "statusLabel");
                 FlowLayoutPanel cards = TestSupport.Field<FlowLayoutPanel>(form, "cards");
+                Phone cd = Store.Load().Phones.Find(p => p.Name == "iso");
+                string qemuImg = ToolLocator.FindQemuImg();
+                File.Move(qemuImg, qemuImg + ".aside");
+                try
+                {
+                    using (Process link = Process.Start("ln", "-s /bin/false " + Theme.Quote(qemuImg))) link.WaitForExit();
+                    var refused = new List<string>();
+                    TestSupport.Answering(f => { refused.Add(TestSupport.TextOf(f)); f.Close(); }, () =>
+                    {
+                        TestSupport.Call(form, "StartPhone", cd.Id);
+                        Assert.True(TestSupport.WaitFor(() => refused.Count > 0 || status.Text.Contains("Ekran:"), 120000));
+                    });
+                    Assert.Contains("qemu-img nie utworzył trwałego dysku ISO (kod 1).", refused[0]);
+                    Assert.False(PhoneService.IsAlive(cd.Id));
+                }
+                finally { File.Delete(qemuImg); File.Move(qemuImg + ".aside", qemuImg); }
+
+                string log = Path.Combine(AppPaths.Data, "both-streams.log");
+                using (Process both = (Process)TestSupport.Call(typeof(PhoneService), "Launch", "/bin/sh", "-c \"for i in $(seq 2000); do echo o$i; echo e$i >&2; done\"", log))
+                    both.WaitForExit(); // and for both streams' last lines
+                Assert.Equal(4001, File.ReadAllLines(log).Length);
+
                 foreach (Phone phone in Store.Load().Phones)
                 {
                     var messages = new List<string>();

@@ -88,13 +88,16 @@ namespace ZdalneTelefony.Tests
                 Assert.Equal("Serwer testowy", TestSupport.Field<TextBox>(dialog, "name").Text);
                 Assert.Contains("[exit code: 0]", Press(dialog, "status"));
                 Assert.Contains("Started", Press(dialog, "start"));
+                Form prompt = null;
                 string created = Press(dialog, "create", f =>
                 {
+                    prompt = f;
                     var boxes = f.Controls.OfType<TextBox>().ToList();
                     boxes[0].Text = "tel2"; boxes[1].Text = "6090";
                     TestSupport.Click(f, "Utwórz");
                 });
                 Assert.Contains("ws://127.0.0.1:6090/websockify", created);
+                Assert.True(prompt.IsDisposed);
                 Assert.Contains("[exit code: 0]", created);
                 string status = Press(dialog, "status");
                 Assert.Contains("katalogvps-tel2-1", status);
@@ -162,8 +165,10 @@ namespace ZdalneTelefony.Tests
                 dialog.Show();
                 typeof(MigrationDialog).GetField("package", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     .SetValue(dialog, new MigrationService().Verify(dir, CancellationToken.None, null));
-                TestSupport.Answering(f => { if (f.Text == "Wybierz VPS") TestSupport.Click(f, "Wyślij"); else f.DialogResult = DialogResult.Yes; },
+                Form picker = null;
+                TestSupport.Answering(f => { if (f.Text == "Wybierz VPS") { picker = f; TestSupport.Click(f, "Wyślij"); } else f.DialogResult = DialogResult.Yes; },
                     () => TestSupport.Call(dialog, "SendToVps"));
+                Assert.True(picker.IsDisposed);
                 TextBox log = TestSupport.Field<TextBox>(dialog, "log");
                 Assert.True(TestSupport.WaitFor(() => log.Text.Contains("SHA-256 zgodny") || log.Text.Contains("Błąd"), 60000), log.Text);
                 Assert.Contains("SHA-256 zgodny. ZIP wysłany i zweryfikowany: " + server.Folder + "/xphone-migrations/XPhone-Migracja-vps-test.zip", log.Text);
