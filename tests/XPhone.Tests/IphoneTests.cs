@@ -83,20 +83,30 @@ namespace ZdalneTelefony.Tests
         [Fact]
         public void WdaWakesAndUnlocksOnlyWithThePasscode()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int FreePort()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return free;
+            }
             string stubs = AppPaths.Root;
             while (!File.Exists(Path.Combine(stubs, "stubs", "iphone", "wda.py"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
+            Process StartWda(int wdaPort)
+            {
+                Process started = Process.Start(new ProcessStartInfo("python3", Theme.Quote(Path.Combine(stubs, "stubs", "iphone", "wda.py")) +
+                    " --port " + wdaPort + " --state " + Theme.Quote(State)) { UseShellExecute = false });
+                Assert.True(TestSupport.WaitFor(() => { try { IphoneClient.WdaStatus("http://127.0.0.1:" + wdaPort); return true; } catch (WebException) { return false; } }, 10000));
+                return started;
+            }
+            int port = FreePort();
             using (IphoneDialog dialog = FreshDialog())
-            using (Process wda = Process.Start(new ProcessStartInfo("python3", Theme.Quote(Path.Combine(stubs, "stubs", "iphone", "wda.py")) +
-                " --port " + port + " --state " + Theme.Quote(State)) { UseShellExecute = false }))
+            using (Process wda = StartWda(port))
             {
                 try
                 {
                     string url = "http://127.0.0.1:" + port;
-                    Assert.True(TestSupport.WaitFor(() => { try { IphoneClient.WdaStatus(url); return true; } catch (WebException) { return false; } }, 10000));
                     TestSupport.Call(dialog, "Detect");
                     TestSupport.Call(dialog, "DoPair");
                     TestSupport.Field<TextBox>(dialog, "wdaUrl").Text = url;
@@ -116,16 +126,11 @@ namespace ZdalneTelefony.Tests
                     Assert.False((bool)Screen()["locked"]);
 
                     // Another WDA address, then that server started again: the old session is not sent to them.
-                    listener = new TcpListener(IPAddress.Loopback, 0);
-                    listener.Start();
-                    int otherPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-                    listener.Stop();
+                    int otherPort = FreePort();
                     string other = "http://127.0.0.1:" + otherPort;
                     for (int run = 0; run < 2; run++)
-                        using (Process next = Process.Start(new ProcessStartInfo("python3", Theme.Quote(Path.Combine(stubs, "stubs", "iphone", "wda.py")) +
-                            " --port " + otherPort + " --state " + Theme.Quote(State)) { UseShellExecute = false }))
+                        using (Process next = StartWda(otherPort))
                         {
-                            Assert.True(TestSupport.WaitFor(() => { try { IphoneClient.WdaStatus(other); return true; } catch (WebException) { return false; } }, 10000));
                             TestSupport.Field<TextBox>(dialog, "wdaUrl").Text = other;
                             if (run == 1) { TestSupport.Call(dialog, "DoWake"); Assert.Contains("(404)", Info(dialog)); }
                             TestSupport.Call(dialog, "DoWake");
